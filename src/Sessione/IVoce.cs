@@ -1,0 +1,7 @@
+namespace GalleNor.Sessione;
+
+/// <summary>Voce che legge gli annunci.</summary>
+public interface IVoce
+{
+    void Parla(string testo);
+}
