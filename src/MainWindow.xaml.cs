@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         }
         // A flight can be loaded only when none is loaded.
         BtnCaricaVolo.IsEnabled = s.Fase == FaseSessione.SenzaVolo;
-        BtnAnnulla.IsEnabled = s.Fase != FaseSessione.Ferma;
+        BtnAnnulla.IsEnabled = s.Fase != FaseSessione.SenzaVolo;
         BtnSpegnimento.IsEnabled = s.PuoForzareSpegnimento;
         BtnInviaReport.IsEnabled = s.ReportInAttesa > 0;
         // A null list counts as empty, which disables the delete button.

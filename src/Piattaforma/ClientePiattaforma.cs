@@ -110,8 +110,8 @@ namespace GalleNor.Piattaforma
             }
             catch (ErrorePiattaforma e) when (e.Stato == 409 && e.Codice == "volo_non_valido")
             {
-                // A rejected flight reports Versione 0.
-                return new EsitoStato(Accettato: false, Versione: 0);
+                // A rejected flight is reported as not valid, with state 0.
+                return new EsitoStato(Valido: false, Stato: 0);
             }
         }
 

@@ -584,11 +584,11 @@ public sealed partial class SessioneVolo
 
         var faseVolo = registratore.Fase;
         // An emergency fires only in flight phases from takeoff to cruise, or in a go-around.
-        if (faseVolo is not (Fase.Decollo or Fase.Salita or Fase.Crociera or Fase.Riattaccata))
+        if (faseVolo is not (Fase.Decollo or Fase.InVolo or Fase.Riattaccata))
         {
             // Once the flight is heading down, the pending emergency is cancelled, so it can no
             // longer fire later, for instance after a go-around.
-            if (faseVolo is Fase.Atterraggio or Fase.Discesa or Fase.Avvicinamento or Fase.Finale)
+            if (faseVolo is Fase.AvvicinamentoFinale or Fase.Atterraggio)
             {
                 emergenzaScattata = true;
             }
@@ -774,6 +774,28 @@ public sealed partial class SessioneVolo
 
         invioInCorso = true;
         Accoda($"report {report.IdFlight}", ct => InviaReportAsync(report, ct));
+    }
+
+    /// <summary>Invia un report al sito; l'esito rientra nel thread dell'interfaccia come comando.</summary>
+    private async Task InviaReportAsync(DatiReport report, CancellationToken ct)
+    {
+        // Run in finally, as in CercaVolo, so invioInCorso is cleared whatever the outcome.
+        Action risposta = () => invioInCorso = false;
+        try
+        {
+            var esito = await piattaforma.InviaReportAsync(report.IdFlight, report, ct);
+            risposta = () => ReportAccettato(report, esito);
+        }
+        catch (ErrorePiattaforma errore)
+        {
+            risposta = () => ReportNonAccettato(report, errore);
+            // Rethrown so the queue logs it and an expired login still reaches AccessoScaduto.
+            throw;
+        }
+        finally
+        {
+            comandi.Enqueue(risposta);
+        }
     }
 
     private void ReportAccettato(DatiReport report, EsitoReport esito)

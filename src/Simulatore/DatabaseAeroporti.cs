@@ -1,5 +1,6 @@
 using FSUIPC;
 using System.IO;
+using System.Net.Http;
 namespace GalleNor.Simulatore;
 
 /// <summary>Il database aeroporti: scaricato una volta e caricato all'avvio. Senza di lui non si sa

@@ -24,10 +24,10 @@ public static class Emergenze
         }
 
         int n = caso.Next(100);
-        // Weights add up to 100: 0–69 gives none, 70–84 medical and 85–99 divert.
+        // Weights add up to 100: 0–69 gives none, 70–84 medical and 85–99 arrival airport closed.
         TipoEmergenza tipo = n < PesoNessuna ? TipoEmergenza.NoEmergency
-            : n < PesoNessuna + PesoMedica ? TipoEmergenza.Medical
-            : TipoEmergenza.Divert;
+            : n < PesoNessuna + PesoMedica ? TipoEmergenza.MedicalEmergency
+            : TipoEmergenza.AirportClosed;
 
         if (tipo == TipoEmergenza.NoEmergency)
         {

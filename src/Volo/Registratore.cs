@@ -200,7 +200,7 @@ public sealed class Registratore
                     eventi.Add(new Nota("Aeroporto di partenza non verificabile (database aeroporti di FSUIPC non disponibile)."));
                 eventi.Add(new StatoPiattaforma(StatoVolo.InPartenza));
                 eventi.Add(new Telex("benvenuto"));
-                eventi.Add(new MessaggioSimulatore($"VALREFEN: registrazione iniziata per il volo {volo.IdVolo}"));
+                eventi.Add(new MessaggioSimulatore($"VALREFEN: registrazione iniziata per il volo {volo.IdVolo}", 15));
                 Cambia(eventi, Fase.Partenza, c);
                 break;
             }
