@@ -97,9 +97,9 @@ public sealed class RilevatoreRete : IRilevatoreRete
             var dettagli = doc.RootElement.GetProperty("flight_details");
             var corrente = dettagli.GetProperty("current_flight");
             var callsign = dettagli.GetProperty("callsign_icao").GetString() ?? "";
-            // For example, "ELTAFEN123" becomes "DEVIA123", and any other callsign is used whole.
+            // For example, "ELTAFEN123" becomes "123", and any other callsign is used whole.
             var cuore = volo.Pilota.Callsign.StartsWith("ELTAFEN", StringComparison.OrdinalIgnoreCase)
-                ? volo.Pilota.Callsign[3..] : volo.Pilota.Callsign;
+                ? volo.Pilota.Callsign["ELTAFEN".Length..] : volo.Pilota.Callsign;
             // && binds tighter than ||: either an exact match with a non-empty CallsignVolo, or
             // the file's callsign contains cuore.
             var identificativo = !string.IsNullOrEmpty(volo.CallsignVolo)

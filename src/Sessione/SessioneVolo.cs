@@ -341,6 +341,8 @@ public sealed partial class SessioneVolo
         emergenza = Emergenza.Nessuna;
         emergenzaScattata = false;
         statoEmergenza = null;
+        // Each recording starts with no network known, so the first check sends it to the site.
+        reteAttuale = null;
         // The gates are loaded in the background, since they are needed only near arrival; with no
         // loader, gate stays null.
         gate = opzioni.CaricaGate?.Invoke(arresto);

@@ -208,7 +208,7 @@ public sealed class Registratore
                 // Rewritten on every sample while parked, so off-block fuel is the value at the
                 // moment the aircraft starts to move.
                 Report.OffBlockFuel = Intero(c.CarburanteKg);
-                if (c.ATerra && (c.VelocitaSuoloKt > VelocitaRullaggioKt || c.RadioaltimetroFt > AltezzaRotoreFt))
+                if (c.ATerra && c.VelocitaSuoloKt > VelocitaRullaggioKt || c.RadioaltimetroFt > AltezzaRotoreFt)
                 {
                     Report.ZeroFuelWeight = Intero(c.ZfwKg);
                     Report.AircraftSimName = c.NomeAereo;

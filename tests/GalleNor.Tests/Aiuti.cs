@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using GalleNor.Acars;
 using GalleNor.Piattaforma;
 using GalleNor.Rete;
 using GalleNor.Report;
@@ -15,6 +16,7 @@ namespace GalleNor.Tests;
 /// </summary>
 public sealed class SitoFinto : HttpMessageHandler
 {
+    public readonly Uri Indirizzo = new("https://sito.example/");
     public readonly List<(string Percorso, JsonNode? Corpo)> Richieste = [];
     public readonly Dictionary<string, Func<JsonNode?, (int Stato, string Json)>> Risposte = new()
     {
@@ -82,7 +84,7 @@ public static class Dati
     /// off. <paramref name="minutiCrociera"/> is the jump in time during cruise; a helicopter
     /// lifts off without moving.
     /// </summary>
-    public static List<Campione> Volo(string partenza = "LIRF", double minutiCrociera = 30, bool elicottero = false)
+    public static List<Campione> Campioni(string partenza = "LIRF", double minutiCrociera = 30, bool elicottero = false)
     {
         var lista = new List<Campione>();
         var t = T0;
@@ -147,15 +149,23 @@ public sealed class Banco : IAsyncDisposable
     private readonly CancellationTokenSource arresto = new();
     private readonly Task comunicazioni;
 
-    public Banco(ISimulatore? simulatore = null, VoloAssegnato? volo = null, IRilevatoreRete? rete = null, OpzioniSessione? opzioni = null)
+    public Banco(ISimulatore? simulatore = null, VoloAssegnato? volo = null, IRilevatoreRete? rete = null,
+        Random? caso = null, IVoce? voce = null, bool comunicazioni = true)
     {
         Archivio = new ArchivioLocale(Cartella);
-        Cliente = new ClientePiattaforma(new Uri("https://sito.example/"), "token", Sito);
+        Cliente = new ClientePiattaforma(Sito.Indirizzo, "token", Sito);
         if (volo is not null)
             Sito.Risposte["Volo.ashx"] = _ => (200, new JsonObject { ["volo"] = System.Text.Json.JsonSerializer.SerializeToNode(volo) }.ToJsonString());
+        var opzioni = new OpzioniSessione
+        {
+            EmergenzeCasuali = caso is not null,
+            Caso = caso ?? new Random(1),
+            Voce = voce,
+            CaricaGate = ct => GateAeroporti.ScaricaAsync(new HttpClient(Sito), Sito.Indirizzo, ct),
+        };
         Sessione = new SessioneVolo(Cliente, simulatore ?? new SimulatoreRegistrato([]), rete ?? new ReteFissa(null),
-            Archivio, new Registro(Cartella), Orologio, "1.0.0.0", opzioni ?? new OpzioniSessione { EmergenzeCasuali = false });
-        comunicazioni = Sessione.ComunicazioniAsync(arresto.Token);
+            Archivio, new Registro(Cartella), Orologio, "1.0.0.0", opzioni);
+        this.comunicazioni = comunicazioni ? Sessione.ComunicazioniAsync(arresto.Token) : Task.CompletedTask;
     }
 
     /// <summary>One step, then the communications it started, with the clock moved on.</summary>
@@ -166,7 +176,7 @@ public sealed class Banco : IAsyncDisposable
         Orologio.Ora = Orologio.Ora.AddSeconds(secondi);
     }
 
-    /// <summary>Steps until the session reaches <paramref name="fase"/> or the steps run out.</summary>
+    /// <summary>Steps until the condition holds or the steps run out.</summary>
     public async Task FinoA(Func<StatoSessione, bool> condizione, int passi = 200)
     {
         for (int i = 0; i < passi && !condizione(Sessione.Stato); i++) await Passo();
