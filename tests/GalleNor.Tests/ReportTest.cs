@@ -23,4 +23,38 @@ public class ReportTest
         Assert.Empty(banco.Archivio.ReportInAttesa());
         Assert.Equal(new EsitoReport(true, 200, true, 120, 35, 3, false), banco.Sessione.Stato.UltimoEsito with { Riconoscimenti = null });
     }
+
+    [Fact]
+    public async Task UnReportRifiutatoSiRitentaSoloARichiesta()
+    {
+        await using var banco = new Banco();
+        banco.Sito.Risposte["Report.ashx"] = _ => (400, "{\"errore\":\"report_non_valido\",\"messaggio\":\"Tempi mancanti.\"}");
+        banco.Archivio.SalvaReport(new DatiReport { IdFlight = 7 });
+        await banco.Passo(120);
+        await banco.Passo(120);
+
+        Assert.Single(banco.Sito.Di("Report.ashx"));
+        Assert.True(banco.Sessione.Stato.ReportRifiutato);
+        Assert.Contains("Tempi mancanti.", banco.Sessione.Stato.Messaggio);
+
+        banco.Sessione.InviaReportOra();
+        await banco.Passo();
+        Assert.Equal(2, banco.Sito.Di("Report.ashx").Count);
+    }
+
+    [Fact]
+    public async Task UnErroreTemporaneoSiRitentaDopoLIntervallo()
+    {
+        await using var banco = new Banco();
+        banco.Sito.Risposte["Report.ashx"] = _ => (503, "{}");
+        banco.Archivio.SalvaReport(new DatiReport { IdFlight = 7 });
+        await banco.Passo(30);
+        await banco.Passo(30);
+        Assert.Single(banco.Sito.Di("Report.ashx"));
+        Assert.False(banco.Sessione.Stato.ReportRifiutato);
+
+        await banco.Passo();
+        Assert.Equal(2, banco.Sito.Di("Report.ashx").Count);
+        Assert.Single(banco.Archivio.ReportInAttesa());
+    }
 }
