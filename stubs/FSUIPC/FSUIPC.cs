@@ -10,21 +10,11 @@ public sealed class FSUIPCException(string message) : Exception(message);
 /// <summary>A value at an address of the simulator's memory, read and written in a named group.</summary>
 public sealed class Offset<T>
 {
-    public Offset(string group, int address, bool writable = false)
-        : this(group, address, 0, writable) { }
+    // Nothing is read from or written to a simulator here, so the address and group are not kept.
+    public Offset(string group, int address, bool writable = false) { }
 
-    public Offset(string group, int address, int length, bool writable = false)
-    {
-        Group = group;
-        Address = address;
-        Length = length;
-        Writable = writable;
-    }
+    public Offset(string group, int address, int length, bool writable = false) { }
 
-    public string Group { get; }
-    public int Address { get; }
-    public int Length { get; }
-    public bool Writable { get; }
     public T Value { get; set; } = default!;
 }
 
@@ -81,8 +71,7 @@ public readonly struct FsLongitude(long raw)
     public double DecimalDegrees => raw * 360.0 / (65536.0 * 65536.0 * 65536.0 * 65536.0);
 }
 
-[Flags]
-public enum AirportComponents { None = 0, Runways = 1, Gates = 2, All = Runways | Gates }
+public enum AirportComponents { All }
 
 /// <summary>The airports database, built from the simulator's scenery into a folder of files.</summary>
 public sealed class AirportsDatabase
