@@ -32,7 +32,7 @@ public partial class App : Application
         try
         {
             var versione = await cliente.VerificaVersioneAsync(new Version(GalleNor.MainWindow.Versione));
-            if (versione.Stato == "non_valida")
+            if (versione.Stato == VersioneValrefen.NonValida)
             {
                 MessageBox.Show("Questa versione di VALREFEN non e' piu' valida: scarica quella nuova" +
                     (string.IsNullOrEmpty(versione.Download) ? " da compagnia-virtuale.example." : $":\n{versione.Download}"),
@@ -41,7 +41,7 @@ public partial class App : Application
                 return;
             }
 
-            if (versione.Stato == "aggiornamento")
+            if (versione.Stato == VersioneValrefen.Aggiornamento)
             {
                 avvisoAggiornamento = $"E' disponibile VALREFEN {versione.UltimaVersione}" +
                     (string.IsNullOrEmpty(versione.Download) ? "." : $": {versione.Download}");

@@ -26,49 +26,49 @@ public sealed class FsuipcSimulatore : ISimulatore, IDisposable
     public static volatile bool DatabasePronto;
 
     // Offset di FSUIPC.
-    private readonly Offset<int> velocitaIndicata = new("VALREFEN", 0x02BC);    // nodi, CAS × 128
+    private readonly Offset<int> velocitaIndicata = new(Gruppo, 0x02BC);    // nodi, CAS × 128
     /// <summary>
     /// Knots = m/s × 1.943844. A raw value of 100 × 65536 gives 194 kt.
     /// </summary>
-    private readonly Offset<int> velocitaSuolo = new("VALREFEN", 0x02B4);        // m/s × 65536
-    private readonly Offset<long> quota = new("VALREFEN", 0x0570);                // metri: a 3,28084 ft/m si prendono i piedi
-    private readonly Offset<uint> radioaltimetro = new("VALREFEN", 0x31E4);      // metri × 65536
+    private readonly Offset<int> velocitaSuolo = new(Gruppo, 0x02B4);        // m/s × 65536
+    private readonly Offset<long> quota = new(Gruppo, 0x0570);                // metri: a 3,28084 ft/m si prendono i piedi
+    private readonly Offset<uint> radioaltimetro = new(Gruppo, 0x31E4);      // metri × 65536
     /// <summary>
     /// A raw value of 256 is 1 m/s, which is 60 × 3.28084 ≈ 197 fpm.
     /// </summary>
-    private readonly Offset<int> variometro = new("VALREFEN", 0x02C8);            // m/s × 256 da moltiplicare per 60
-    private readonly Offset<int> variometroContatto = new("VALREFEN", 0x030C);   // stesso calcolo, al contatto
+    private readonly Offset<int> variometro = new(Gruppo, 0x02C8);            // m/s × 256 da moltiplicare per 60
+    private readonly Offset<int> variometroContatto = new(Gruppo, 0x030C);   // stesso calcolo, al contatto
     /// <summary>
     /// Dividing by 625 equals multiplying by 0.0016. A raw value of 625 is 1.0 g.
     /// </summary>
-    private readonly Offset<short> fattoreCarico = new("VALREFEN", 0x11BA);       // × 0,0016
-    private readonly Offset<short> fattoreCaricoContatto = new("VALREFEN", 0x11B8);
-    private readonly Offset<ushort> mach = new("VALREFEN", 0x11C6);               // / 20480
-    private readonly Offset<short> aTerra = new("VALREFEN", 0x0366);              // 1 a terra
-    private readonly Offset<byte> stallo = new("VALREFEN", 0x036C);
-    private readonly Offset<byte> sovravelocita = new("VALREFEN", 0x036D);
+    private readonly Offset<short> fattoreCarico = new(Gruppo, 0x11BA);       // × 0,0016
+    private readonly Offset<short> fattoreCaricoContatto = new(Gruppo, 0x11B8);
+    private readonly Offset<ushort> mach = new(Gruppo, 0x11C6);               // / 20480
+    private readonly Offset<short> aTerra = new(Gruppo, 0x0366);              // 1 a terra
+    private readonly Offset<byte> stallo = new(Gruppo, 0x036C);
+    private readonly Offset<byte> sovravelocita = new(Gruppo, 0x036D);
 
     private readonly Offset<double>[] n1 = new Offset<double>[MotoriMassimi];         // percento
 
     private readonly Offset<double>[] giriElica = new Offset<double>[MotoriMassimi];  // RPM
 
-    private readonly Offset<uint> pruaVera = new("VALREFEN", 0x0580);             // 360/2³² gradi
-    private readonly Offset<short> declinazione = new("VALREFEN", 0x02A0);        // × 360/65536
-    private readonly Offset<int> rollio = new("VALREFEN", 0x057C);                // 360/2³²
-    private readonly Offset<int> beccheggio = new("VALREFEN", 0x0578);            // 360/2³² da negare
-    private readonly Offset<long> latitudine = new("VALREFEN", 0x0560);           // da far leggere alla classe FsLatitude
-    private readonly Offset<long> longitudine = new("VALREFEN", 0x0568);
-    private readonly Offset<short> visibilita = new("VALREFEN", 0x0E8A);          // centesimi di miglio
-    private readonly Offset<short> ceiling = new("VALREFEN", 0x0EA2);             // piedi
-    private readonly Offset<ushort> ventoDirezione = new("VALREFEN", 0x0E92);     // 360/2¹⁶
-    private readonly Offset<short> ventoVelocita = new("VALREFEN", 0x0E90);
-    private readonly Offset<int> zfw = new("VALREFEN", 0x3BFC);                   // × 0,453592 / 256
-    private readonly Offset<string> nomeAereo = new("VALREFEN", 0x3D00, 256);
-    private readonly Offset<short> pausa = new("VALREFEN", 0x0264);
+    private readonly Offset<uint> pruaVera = new(Gruppo, 0x0580);             // 360/2³² gradi
+    private readonly Offset<short> declinazione = new(Gruppo, 0x02A0);        // × 360/65536
+    private readonly Offset<int> rollio = new(Gruppo, 0x057C);                // 360/2³²
+    private readonly Offset<int> beccheggio = new(Gruppo, 0x0578);            // 360/2³² da negare
+    private readonly Offset<long> latitudine = new(Gruppo, 0x0560);           // da far leggere alla classe FsLatitude
+    private readonly Offset<long> longitudine = new(Gruppo, 0x0568);
+    private readonly Offset<short> visibilita = new(Gruppo, 0x0E8A);          // centesimi di miglio
+    private readonly Offset<short> ceiling = new(Gruppo, 0x0EA2);             // piedi
+    private readonly Offset<ushort> ventoDirezione = new(Gruppo, 0x0E92);     // 360/2¹⁶
+    private readonly Offset<short> ventoVelocita = new(Gruppo, 0x0E90);
+    private readonly Offset<int> zfw = new(Gruppo, 0x3BFC);                   // × 0,453592 / 256
+    private readonly Offset<string> nomeAereo = new(Gruppo, 0x3D00, 256);
+    private readonly Offset<short> pausa = new(Gruppo, 0x0264);
 
     // Il gruppo di scrittura per i messaggi sullo schermo: il testo e la sua durata in secondi.
-    private readonly Offset<string> testoMessaggio = new("VALREFEN_messaggio", 0x3380, 128, writable: true);
-    private readonly Offset<short> durataMessaggio = new("VALREFEN_messaggio", 0x32FA, writable: true);
+    private readonly Offset<string> testoMessaggio = new(GruppoMessaggio, 0x3380, 128, writable: true);
+    private readonly Offset<short> durataMessaggio = new(GruppoMessaggio, 0x32FA, writable: true);
 
     public FsuipcSimulatore()
     {

@@ -290,7 +290,7 @@ public sealed class Registratore
                         segmento1.Aggiungi(c.Tempo, c.VariometroFpm, c.VelocitaSuoloKt, c.QuotaFt);
                     else if (c.RadioaltimetroFt < SegmentoMedio && c.RadioaltimetroFt > SegmentoBasso)
                         segmento2.Aggiungi(c.Tempo, c.VariometroFpm, c.VelocitaSuoloKt, c.QuotaFt);
-                    else if (c.RadioaltimetroFt < SegmentoBasso && c.RadioaltimetroFt > AltezzaRotoreFt)
+                    else if (c.RadioaltimetroFt < SegmentoBasso && c.RadioaltimetroFt > SegmentoFine)
                         segmento3.Aggiungi(c.Tempo, c.VariometroFpm, c.VelocitaSuoloKt, c.QuotaFt);
                     // A go-around needs a climb of more than 720 ft/min below 3000 ft radio height
                     // for 20 s. The segments are then emptied so only the final approach is
