@@ -156,16 +156,16 @@ public sealed class DatiReport
 
     /// <summary>Il report come oggetto json.</summary>
     public JsonNode InJson() =>
-        System.Text.Json.JsonSerializer.SerializeToNode(this, Json)!;
+        JsonSerializer.SerializeToNode(this, Json)!;
 
     /// <summary>
     /// There is no naming policy, so JSON keys are the property names as declared, and renaming a
     /// property changes the file format. Reading is case-sensitive.
     /// </summary>
-    public string InTesto() => System.Text.Json.JsonSerializer.Serialize(this, Json);
+    public string InTesto() => JsonSerializer.Serialize(this, Json);
 
     public static DatiReport DaTesto(string json) =>
-        System.Text.Json.JsonSerializer.Deserialize<DatiReport>(json, Json)!;
+        JsonSerializer.Deserialize<DatiReport>(json, Json)!;
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 }

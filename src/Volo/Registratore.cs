@@ -425,13 +425,13 @@ public sealed class Registratore
     {
         if (volo.Arrivo.Latitudine is not { } lat2 || volo.Arrivo.Longitudine is not { } lon2) return double.PositiveInfinity;
         // Twice the Earth radius in nm, which folds in the factor 2 of 2R·asin(√a).
-        const double raggioNm = 6880.130;
+        const double diametroNm = 6880.130;
         const double r = Math.PI / 180;
         double dLat = (lat2 - c.Latitudine) * r, dLon = (lon2 - c.Longitudine) * r;
         double a = Math.Sin(dLat / 2) * Math.Sin(dLat / 2)
                  + Math.Cos(c.Latitudine * r) * Math.Cos(lat2 * r) * Math.Sin(dLon / 2) * Math.Sin(dLon / 2);
         // Min keeps rounding from pushing √a above 1, where Asin returns NaN.
-        return raggioNm * Math.Asin(Math.Min(1, Math.Sqrt(a)));
+        return diametroNm * Math.Asin(Math.Min(1, Math.Sqrt(a)));
     }
 
     private bool MotoriFermi(Campione c)

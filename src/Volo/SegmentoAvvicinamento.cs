@@ -37,10 +37,10 @@ public sealed class SegmentoAvvicinamento
         double durataOre = (campioni[^1].Tempo - campioni[0].Tempo).TotalHours;
         double miglia = campioni.Average(c => c.GsKt) * durataOre;
         double quotaDiDiscesa = campioni[0].QuotaFt - campioni[^1].QuotaFt;
-        double miglioPerPie = quotaDiDiscesa / PiediPerMiglio;
+        double discesaMiglia = quotaDiDiscesa / PiediPerMiglio;
         // For example, 1000 ft lost over 3 nm gives atan(0.1667 / 3) ≈ 3.2°. One sample or zero
         // ground speed gives no distance and an angle of 0.
-        if (miglia > 0) angolo = Math.Atan(miglioPerPie / miglia) * 180 / Math.PI;
+        if (miglia > 0) angolo = Math.Atan(discesaMiglia / miglia) * 180 / Math.PI;
 
         var validi = campioni.Select(c => c.VsFpm).Where(v => v >= BandaVsSuperiore || v <= BandaVsInferiore).ToList();
         if (validi.Count == 0) return (angolo, 0, 0);
