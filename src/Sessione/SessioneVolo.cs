@@ -25,7 +25,7 @@ namespace GalleNor.Sessione;
 /// stesso riferimento finché la sessione non cambia, così chi la confronta non ridisegna
 /// a vuoto.
 /// </summary>
-public sealed partial class SessioneVolo
+public sealed class SessioneVolo
 {
     /// <summary>Ogni quanto va cercato il volo prenotato (se ce n'è uno da caricare).</summary>
     private static readonly TimeSpan IntervalloRicercaVolo = TimeSpan.FromSeconds(60);
@@ -561,9 +561,8 @@ public sealed partial class SessioneVolo
 
     private void AssegnaGate(VoloAssegnato v)
     {
-        var caricati = gate;
         // If the gates are still loading, failed, or were never requested, the empty set is used.
-        var gateAeroporti = caricati is { IsCompletedSuccessfully: true } ? caricati.Result : GateAeroporti.Vuoto;
+        var gateAeroporti = gate is { IsCompletedSuccessfully: true } ? gate.Result : GateAeroporti.Vuoto;
         if (gate is { IsFaulted: true })
         {
             registro.Avviso($"Gate degli aeroporti non scaricati: {gate.Exception?.GetBaseException().Message}");
